@@ -447,8 +447,8 @@ public partial class App : Application
             : PhoneNumberFormatter.ToDialString(_settings.PresentedNumber, out _);
         _sip!.SetCallerIdentity(_settings.CallerDisplayName, sipNumber);
         _calls!.RejectWithDecline = _settings.DeclineOnReject;
-        // An unknown or empty DTMF setting falls back to Rfc.
-        _calls.DtmfMode = Enum.TryParse(_settings.DtmfMode, true, out DtmfMode mode) ? mode : DtmfMode.Rfc;
+        // An unknown or empty DTMF setting falls back to RtpEvent.
+        _calls.DtmfMode = Enum.TryParse(_settings.DtmfMode, true, out DtmfMode mode) ? mode : DtmfMode.RtpEvent;
         _sip.SetDialFormat(_settings.KeepPlusPrefix);
 
         string name = (_settings.CallerDisplayName ?? "").Trim();

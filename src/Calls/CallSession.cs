@@ -16,6 +16,8 @@ namespace TelephoneSip.Calls
         Held,
         Dialing,
         Ended,
+        /// <summary>Aucun appel : état qu'aucun appel ne prend.</summary>
+        Idle,
     }
 
     /// <summary>

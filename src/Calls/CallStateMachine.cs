@@ -1,42 +1,5 @@
 namespace TelephoneSip.Calls;
 
-/// <summary>
-/// États métier d'un appel. Indépendants des statuts SIP : les états temporaires servent à
-/// capturer micro et haut-parleur avant que l'appel apparaisse vraiment en communication.
-/// </summary>
-public enum CallState
-{
-    Incoming,
-    Dialing,
-    Answering,
-    Active,
-    Held,
-    Ended,
-}
-
-public enum CallTrigger
-{
-    Answer,
-    AnswerSucceeded,
-    AnswerFailed,
-    DialAnswered,
-    DialFailed,
-    Hold,
-    Resume,
-    LocalHangup,
-    RemoteHangup,
-    RemoteCancel,
-    Reject,
-}
-
-public enum CallOutcome
-{
-    Answered,
-    Missed,
-    Rejected,
-    NotConnected,
-}
-
 /// <summary>Machine à états pure (testable).</summary>
 public sealed class CallStateMachine
 {
