@@ -73,7 +73,7 @@ public sealed class SipCallLeg : IDisposable
             _failureError = error;
             _failureResponse = response;
         };
-        _userAgent.ServerCallCancelled += (_, _) => RemoteCancelled?.Invoke();
+        _userAgent.ServerCallCancelled += _ => RemoteCancelled?.Invoke();
         _userAgent.OnCallHungup += _ => RemoteHungUp?.Invoke();
         _userAgent.RemotePutOnHold += () => RemoteHoldChanged?.Invoke(true);
         _userAgent.RemoteTookOffHold += () => RemoteHoldChanged?.Invoke(false);

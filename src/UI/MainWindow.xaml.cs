@@ -53,6 +53,8 @@ public partial class MainWindow : Window
 
         // Any call shown by the view model brings the dialler page back to the front.
         viewModel.CallShown += _ => ShowPage(MainPage.Dial);
+        // The call cards head the lower list: a dialled call is brought into view there.
+        viewModel.DialStarted += () => MainScroll.ScrollToTop();
 
         ShowPage(MainPage.Dial);
         ShowTab(0);

@@ -99,7 +99,7 @@ public sealed class SIPUserAgent : IDisposable
 
     public event Action<SIPUserAgent, SIPResponse>? ClientCallRinging;
     public event Action<SIPUserAgent, string, SIPResponse?>? ClientCallFailed;
-    public event Action<SIPServerUserAgent, SIPRequest>? ServerCallCancelled;
+    public event Action<SIPServerUserAgent>? ServerCallCancelled;
     public event Action<SIPDialogue>? OnCallHungup;
     public event Action? RemotePutOnHold;
     public event Action? RemoteTookOffHold;
@@ -349,7 +349,7 @@ public sealed class SIPUserAgent : IDisposable
                 {
                     serverAgent.IsCancelled = true;
                     await _transport.SendResponseAsync(serverAgent.Response(SIPResponseStatusCodesEnum.RequestTerminated)).ConfigureAwait(false);
-                    ServerCallCancelled?.Invoke(serverAgent, request);
+                    ServerCallCancelled?.Invoke(serverAgent);
                 }
                 break;
             case SIPMethodsEnum.BYE:
