@@ -9,23 +9,14 @@ public enum SIPMethodsEnum { UNKNOWN, INVITE, ACK, BYE, CANCEL, REGISTER, OPTION
 
 public enum SIPResponseStatusCodesEnum
 {
-    Trying = 100,
     Ringing = 180,
-    SessionProgress = 183,
     Ok = 200,
     Accepted = 202,
-    BadRequest = 400,
-    Unauthorised = 401,
     Forbidden = 403,
-    NotFound = 404,
     MethodNotAllowed = 405,
-    RequestTimeout = 408,
-    TemporarilyUnavailable = 480,
     CallLegTransactionDoesNotExist = 481,
     BusyHere = 486,
     RequestTerminated = 487,
-    ServiceUnavailable = 503,
-    BusyEverywhere = 600,
     Decline = 603,
 }
 
@@ -33,7 +24,7 @@ public enum SIPProtocolsEnum { udp, tcp, tls }
 
 public enum SIPSchemesEnum { sip, sips }
 
-public enum SIPCallDirection { None, In, Out }
+public enum SIPCallDirection { In, Out }
 
 /// <summary>A SIP address: scheme, optional user, host with optional port, optional ;parameters.</summary>
 public sealed class SIPURI
@@ -187,7 +178,6 @@ public sealed class SIPToHeader : SIPUserFieldHeader
 {
     internal SIPToHeader(string? name, SIPURI uri, string? tag) : base(name, uri, tag) { }
 
-    public string? ToName => Name;
     public SIPURI ToURI => URI;
     public string? ToTag => Tag;
 }
@@ -222,7 +212,7 @@ public sealed class SIPHeader
     {
         Vias.AddRange(source.Vias);
         From = source.From;
-        To = source.To == null ? null : new SIPToHeader(source.To.ToName, source.To.ToURI, source.To.ToTag);
+        To = source.To == null ? null : new SIPToHeader(source.To.Name, source.To.ToURI, source.To.ToTag);
         CallId = source.CallId;
         CSeq = source.CSeq;
         CSeqMethod = source.CSeqMethod;
@@ -360,7 +350,6 @@ public sealed class SIPResponse : SIPMessage
 
     public int StatusCode { get; }
     public string ReasonPhrase { get; }
-    public SIPResponseStatusCodesEnum Status => (SIPResponseStatusCodesEnum)StatusCode;
 
     protected override string FirstLine => $"SIP/2.0 {StatusCode} {ReasonPhrase}";
 

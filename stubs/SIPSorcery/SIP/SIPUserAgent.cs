@@ -105,7 +105,6 @@ public sealed class SIPUserAgent : IDisposable
     public event Action? RemoteTookOffHold;
 
     public SIPDialogue? Dialogue { get; private set; }
-    public bool IsCallActive => Dialogue != null;
 
     private string? CallId => _clientInvite?.Header.CallId ?? _serverAgent?.CallRequest.Header.CallId;
 
