@@ -25,8 +25,8 @@ public sealed class SIPDialogue
 
     private int _cseq;
 
-    public string CallId { get; }
-    public SIPURI RemoteTarget { get; }
+    internal string CallId { get; }
+    internal SIPURI RemoteTarget { get; }
     internal string LocalTag { get; }
     internal string RemoteTag { get; }
     private string? LocalName { get; }

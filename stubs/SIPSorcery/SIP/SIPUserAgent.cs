@@ -40,7 +40,7 @@ public sealed class SIPServerUserAgent
         CallRequest = invite;
     }
 
-    public SIPRequest CallRequest { get; }
+    internal SIPRequest CallRequest { get; }
     public bool IsCancelled { get; internal set; }
     internal string LocalTag { get; } = SIPUserAgent.NewTag();
 
