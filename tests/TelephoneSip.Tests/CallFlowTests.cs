@@ -88,6 +88,10 @@ public class CallFlowTests
         Wait.Until(() => answered!.State == CallState.Active);
         Assert.Equal("0644444444", line.Far.Received.Single(r => r.Method == SIPMethodsEnum.INVITE).URI.User);
         await line.Calls.HangupAsync(answered!);
+        // The line names the loopback address, never another of this machine, in Via, Contact and SDP.
+        Assert.All(line.Far.Received.SelectMany(r => r.ToString().Split("\r\n"))
+            .Where(l => l.StartsWith("Via:") || l.StartsWith("Contact:") || l.StartsWith("c=")),
+            l => Assert.Contains("127.0.0.1", l));
 
         line.Far.AnswerWith = SIPResponseStatusCodesEnum.BusyHere;
         Assert.Null(await line.Calls.DialAsync("0655555555"));

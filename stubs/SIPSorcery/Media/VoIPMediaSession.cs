@@ -97,7 +97,8 @@ public sealed class VoIPMediaSession
 
     internal string CreateSdp(string direction)
     {
-        var address = SIPSorcery.SIP.SIPTransport.LocalAddress();
+        // The socket is bound to any address: the SDP gives the loopback address.
+        var address = IPAddress.Loopback;
         var port = ((IPEndPoint)_socket.Client.LocalEndPoint!).Port;
         var formats = (_audio?.GetAudioSourceFormats() ?? [new AudioFormat(AudioCodecsEnum.PCMU)])
             .Select(f => f.Codec == AudioCodecsEnum.PCMU ? 0 : 8).ToList();

@@ -64,27 +64,14 @@ public sealed class SIPTransport
 
     private SIPChannel Channel => _channel ?? throw new InvalidOperationException("No SIP channel.");
 
-    /// <summary>Address written in Via and Contact: the bound address, or this host's when bound to any.</summary>
+    /// <summary>Address written in Via and Contact: the bound address, or the loopback address when bound to any.</summary>
     internal string ContactHost
     {
         get
         {
             var local = Channel.LocalEndPoint;
-            var address = local.Address.Equals(IPAddress.Any) ? LocalAddress() : local.Address;
+            var address = local.Address.Equals(IPAddress.Any) ? IPAddress.Loopback : local.Address;
             return $"{address}:{local.Port}";
-        }
-    }
-
-    internal static IPAddress LocalAddress()
-    {
-        try
-        {
-            return Array.Find(Dns.GetHostAddresses(Dns.GetHostName()),
-                a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) ?? IPAddress.Loopback;
-        }
-        catch (SocketException)
-        {
-            return IPAddress.Loopback;
         }
     }
 
