@@ -926,6 +926,8 @@ public partial class App : Application
             SafeCleanup(() => _hotkeys?.Dispose());
             SafeCleanup(() => _showWindowWait?.Unregister(null));
             SafeCleanup(() => _showWindowEvent?.Dispose());
+            // Un volume changé moins d'une seconde avant l'arrêt est enregistré maintenant.
+            SafeCleanup(() => { if (_volumeSaveTimer?.IsEnabled == true) { _volumeSaveTimer.Stop(); _settingsStore!.Save(_settings); } });
             SafeCleanup(() => _sip?.Dispose());
             SafeCleanup(() => _tray?.Dispose());
             SafeCleanup(() => _ringtone?.Dispose());

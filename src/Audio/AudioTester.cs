@@ -29,8 +29,10 @@ public sealed class AudioTester : IDisposable
         if (formats.Count == 0) throw new InvalidOperationException("Aucun format audio disponible pour ce micro.");
         endpoint.SetAudioSourceFormat(formats[0]);
         endpoint.OnAudioSourceEncodedSample += OnMicrophoneSample;
-        await endpoint.StartAudio().ConfigureAwait(false);
         _microphone = endpoint;
+        // A capture that fails to start is closed, releasing the device and the handler.
+        try { await endpoint.StartAudio().ConfigureAwait(false); }
+        catch { await StopMicrophoneAsync().ConfigureAwait(false); throw; }
     }
 
     public async Task StopMicrophoneAsync()

@@ -346,14 +346,15 @@ public sealed class SipService : IDisposable
     /// <summary>
     /// Provoque un nouvel enregistrement.
     /// </summary>
-    public void Reconnect(string reason)
+    public void Reconnect(string reason, bool resetBackoff = true)
     {
         lock (_sync)
         {
             if (_disposed || _transport == null || _account == null) return;
             _log.Info(Category, $"Nouvel enregistrement ({reason}).");
-            // A manual or network reconnect starts the backoff again from 30 s.
-            _retryCount = 0;
+            // A manual or network reconnect starts the backoff again from 30 s; the retry timer
+            // keeps the count.
+            if (resetBackoff) _retryCount = 0;
             BeginRegistrationLocked();
         }
     }
@@ -422,10 +423,13 @@ public sealed class SipService : IDisposable
         registration.RegistrationSuccessful += (uri, response) =>
         {
             // Registration events arrive on library threads; checks against the current agent drop
-            // ones from a replaced agent.
-            if (!IsCurrent(registration)) return;
-            _retryCount = 0;
-            SetState(RegistrationState.Connected, null);
+            // ones from a replaced agent. The lock keeps Reconnect from replacing it in between.
+            lock (_sync)
+            {
+                if (!IsCurrent(registration)) return;
+                _retryCount = 0;
+                SetState(RegistrationState.Connected, null);
+            }
         };
         registration.RegistrationTemporaryFailure += (uri, response, message) =>
         {
@@ -474,9 +478,8 @@ public sealed class SipService : IDisposable
             var delaySeconds = Math.Min(300, 30 * (1 << Math.Min(_retryCount, 4)));
             _retryCount++;
             _retryTimer?.Dispose();
-            // One-shot timer; Reconnect sets the count back to 0, so after each retry the next
-            // failure waits 30 s again.
-            _retryTimer = new Timer(_ => Reconnect("nouvelle tentative après erreur"), null, delaySeconds * 1000, Timeout.Infinite);
+            // One-shot timer; the retry keeps the count, so each further failure waits longer.
+            _retryTimer = new Timer(_ => Reconnect("nouvelle tentative après erreur", resetBackoff: false), null, delaySeconds * 1000, Timeout.Infinite);
         }
     }
 

@@ -147,9 +147,12 @@ public sealed class CallViewModel : ObservableObject
     public string CalledLineText => HasCalledNumber ? $"Numéro appelé : {CalledLabel}" : "";
 
     /// <summary>
-    /// Le moment de l'appel, en clair (« Aujourd'hui à 14:32:05 ») pour l'en-tête.
+    /// Le moment de l'appel, en clair (« Aujourd'hui à 14:32:05 », sinon « Le 12/12/2026 à
+    /// 23:58:10 ») pour l'en-tête.
     /// </summary>
-    public string ReceivedFullText => "Aujourd'hui à " + Call.StartedAt.LocalDateTime.ToString("HH:mm:ss");
+    public string ReceivedFullText => (Call.StartedAt.LocalDateTime.Date == DateTime.Today
+        ? "Aujourd'hui à " : "Le " + Call.StartedAt.LocalDateTime.ToString("dd/MM/yyyy") + " à ")
+        + Call.StartedAt.LocalDateTime.ToString("HH:mm:ss");
 
     /// <summary>
     /// Ce qui s'inscrit en gros : le nom si le numéro est connu, sinon le numéro
@@ -165,9 +168,12 @@ public sealed class CallViewModel : ObservableObject
     /// (voir <see cref="Refresh"/>), ou aussitôt si l'appel est déjà terminé.
     /// </summary>
     private string _note = "";
+    // Chaque sauvegarde de la note attend la précédente.
+    private Task _noteSave = Task.CompletedTask;
     /// <summary>
     /// The value is copied and the flag cleared before the save starts, so a later keystroke marks
-    /// the note dirty again and is saved by the next flush.
+    /// the note dirty again and is saved by the next flush. Saves run one after another, so the
+    /// last value is written last.
     /// </summary>
     private void FlushNote()
     {
@@ -177,7 +183,7 @@ public sealed class CallViewModel : ObservableObject
         }
         _noteDirty = false;
         var value = _note;
-        _ = Task.Run(() => _manager.SaveNote(Call, value));
+        _noteSave = _noteSave.ContinueWith(_ => _manager.SaveNote(Call, value), TaskScheduler.Default);
     }
 
     public string Note

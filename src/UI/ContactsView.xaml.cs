@@ -398,9 +398,9 @@ public partial class ContactsView : System.Windows.Controls.UserControl
     {
         // Line breaks become spaces so each contact stays on a single CSV line.
         var safe = value.Replace("\r", " ").Replace("\n", " ");
-        // A leading '=', '-' or '@' gets an apostrophe so spreadsheets show text instead of a
-        // formula: "=1+1" is written as "'=1+1".
-        if (safe.Length > 0 && (safe[0] == '=' || safe[0] == '-' || safe[0] == '@'))
+        // A leading '=', '+', '-', '@' or tab gets an apostrophe so spreadsheets show text instead
+        // of a formula: "=1+1" is written as "'=1+1", "+33 6…" as "'+33 6…".
+        if (safe.Length > 0 && (safe[0] == '=' || safe[0] == '+' || safe[0] == '-' || safe[0] == '@' || safe[0] == '\t'))
         {
             safe = "'" + safe;
         }
@@ -443,7 +443,7 @@ public partial class ContactsView : System.Windows.Controls.UserControl
                     continue;
                 }
 
-                var number = row[numberIndex].Trim();
+                var number = row[numberIndex].Trim().TrimStart('\'');
                 var name = "";
                 // The first non-empty cell other than the number becomes the name:
                 // "Jean;Dupont;0612345678" gives "Jean".
@@ -500,7 +500,8 @@ public partial class ContactsView : System.Windows.Controls.UserControl
     /// <summary>Une cellule est un numéro si elle compte au moins 3 chiffres et forme un numéro composable.</summary>
     private static bool LooksLikeNumber(string cell)
     {
-        var value = cell.Trim();
+        // The apostrophe that export puts before "+33…" is not part of the number.
+        var value = cell.Trim().TrimStart('\'');
         // The minimum of 3 digits keeps short cells such as "1" in a favourite column from being
         // taken as the number.
         return PhoneNumberFormatter.DigitsOnly(value).Length >= 3

@@ -391,7 +391,7 @@ public partial class HistoryView : UserControl
                     record.EndText,
                     record.DurationText,
                     Csv(record.ContactName, true),
-                    Csv(record.NumberText, false),
+                    Csv(record.NumberText, true),
                     Csv(record.CalledLabel, true),
                     Csv(record.TypeText, false),
                     Csv(record.StatusText, false),
@@ -409,8 +409,8 @@ public partial class HistoryView : UserControl
     }
 
     /// <summary>
-    /// Échappement CSV d'un champ : toujours entre guillemets ; pour le texte libre,
-    /// neutralisation des formules (=, +, -, @ sont exécutées par Excel).
+    /// Échappement CSV d'un champ : toujours entre guillemets ; pour le texte libre et les
+    /// numéros, neutralisation des formules (=, +, -, @ sont exécutées par Excel).
     /// </summary>
     private static string Csv(string? value, bool freeText)
     {
@@ -418,8 +418,8 @@ public partial class HistoryView : UserControl
         // are quoted.
         var text = (value ?? "").Replace("\r", " ").Replace("\n", " ");
 
-        // The apostrophe makes Excel treat a leading =, +, -, or @ as text. Only free-text fields
-        // get it, so numbers such as "+33…" in NumberText stay unchanged.
+        // The apostrophe makes Excel treat a leading =, +, -, or @ as text. Free-text fields and
+        // numbers get it ("+33…" is written "'+33…"); type and status are fixed texts.
         if (freeText && text.Length > 0 && text[0] is '=' or '+' or '-' or '@')
         {
             text = "'" + text;
